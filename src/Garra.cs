@@ -280,6 +280,11 @@ namespace Garra
         }
     }
 
+    internal class Launcher
+    {
+        public string Id, Name, Src, Target, Args, IconPath, Image;
+    }
+
     // ================= servidor HTTP minimalista (localhost, sem dependências) =================
 
     internal class Request
