@@ -96,7 +96,7 @@ namespace Garra.Tests
                 var items = L(Get("/api/launchers?force=1")["items"]);
                 Assert.Contains(items, l => (string)l["id"] == "c:t" && (string)l["src"] == "custom");
                 Assert.Equal(true, Cmd("{\"a\":\"launch\",\"id\":\"c:t\"}")["ok"]);
-                for (int i = 0; i < 50 && !File.Exists(mark); i++) System.Threading.Thread.Sleep(100);
+                Wait(() => File.Exists(mark));
                 Assert.True(File.Exists(mark));
                 Assert.Equal("Atalho não encontrado", Cmd("{\"a\":\"launch\",\"id\":\"c:nada\"}")["error"]);
             }

@@ -58,6 +58,11 @@ namespace Garra.Tests
             }
         }
 
+        public static void Wait(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) System.Threading.Thread.Sleep(100);
+        }
+
         public static Dictionary<string, object> Json(string s) { return Server.Js.Deserialize<Dictionary<string, object>>(s); }
 
         static string token;

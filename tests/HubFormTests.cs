@@ -44,8 +44,8 @@ namespace Garra.Tests
             try
             {
                 Http("POST", "/api/pair", "{\"pin\":\"errado\"}", port: port);
-                Thread.Sleep(500);
-                var text = Ui(form, () => Texts(form));
+                string text = null;
+                Wait(() => (text = Ui(form, () => Texts(form))).Contains("Código incorreto"));
                 foreach (var ip in Server.LocalIps()) Assert.Contains("http://" + ip + ":" + Config.Current.Port, text);
                 Assert.Contains(Config.Current.Pin, text);
                 Assert.Contains("Código incorreto digitado em 127.0.0.1", text);
@@ -67,14 +67,11 @@ namespace Garra.Tests
                     var id = (string)Json(Http("POST", "/api/pairreq", "{\"device\":\"" + device + "\"}", port: port).body)["id"];
                     Assert.Equal("pending", Json(Http("GET", "/api/pairreq?id=" + id, port: port).body)["status"]);
                     Form ask = null;
-                    for (int i = 0; i < 100 && ask == null; i++)
-                    {
-                        Thread.Sleep(100);
-                        ask = Ui(form, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form));
-                    }
+                    Wait(() => (ask = Ui(form, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form))) != null);
                     ask.Invoke((Action)(() => ask.Controls.OfType<Button>().First(b => b.Text == button).PerformClick()));
-                    Thread.Sleep(300);
-                    return Http("GET", "/api/pairreq?id=" + id, port: port).body;
+                    string status = null;
+                    Wait(() => !(status = Http("GET", "/api/pairreq?id=" + id, port: port).body).Contains("pending"));
+                    return status;
                 };
                 var ok = Json(answer("Moto G", "Yes"));
                 Assert.Equal("ok", ok["status"]);
