@@ -84,7 +84,7 @@ namespace Garra
                 // buscam a própria DLL/dados pelo caminho relativo, como um .exe solto.
                 if (l.Src == "custom" && File.Exists(l.Target))
                     si.WorkingDirectory = Path.GetDirectoryName(l.Target);
-                System.Diagnostics.Process.Start(si);
+                using (System.Diagnostics.Process.Start(si)) { }
                 return null;
             }
             catch (Exception e) { return e.Message; }

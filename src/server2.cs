@@ -15,15 +15,18 @@ namespace Garra
             return d;
         }
 
-        // Pedido do próprio PC: vem do loopback e de uma página servida por aqui
+        // Pedido do próprio PC: vem do loopback, com Host em IP ou localhost (um nome de fora pode
+        // ter sido apontado para 127.0.0.1), e de uma página servida por aqui
         // (sem Origin, ou com Origin igual ao Host).
         static bool FromThisPc(Request r)
         {
             if (!r.IsLocal) return false;
             string origin, host;
-            if (!r.Headers.TryGetValue("Origin", out origin)) return true;
-            if (!r.Headers.TryGetValue("Host", out host)) return false;
             Uri u;
+            if (r.Headers.TryGetValue("Host", out host) && !(Uri.TryCreate("http://" + host, UriKind.Absolute, out u) &&
+                (u.IsLoopback || u.HostNameType != UriHostNameType.Dns))) return false;
+            if (!r.Headers.TryGetValue("Origin", out origin)) return true;
+            if (host == null) return false;
             return Uri.TryCreate(origin, UriKind.Absolute, out u) &&
                    string.Equals(u.Authority, host, StringComparison.OrdinalIgnoreCase);
         }
@@ -31,6 +34,7 @@ namespace Garra
         // 5 palpites errados no código → espera 1 minuto.
         DateTime lockUntil = DateTime.MinValue;
         int badPins;
+        readonly object pinLock = new object(); // um palpite por vez: contador e espera valem entre threads
 
         // Pedidos de pareamento "aberto" (sem código): o aparelho mostra o nome e
         // espera o PC aprovar aqui.
@@ -119,6 +123,7 @@ namespace Garra
             if (p == "/api/pairreq") return PairRequest(r);
 
             if (p == "/api/pair" && r.Method == "POST")
+            lock (pinLock)
             {
                 // Duas formas de parear aqui: (1) no próprio PC; (2) com o código digitado.
                 if (DateTime.Now < lockUntil)

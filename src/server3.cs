@@ -134,11 +134,11 @@ namespace Garra
             if (r.Method != "GET" && r.Method != "HEAD") return Response.Json(405, Err("Método não suportado"));
             string rel = r.Path == "/" ? "index.html" : r.Path.TrimStart('/').Replace('/', '\\');
             if (rel.Contains("..")) return Response.Json(403, Err("Proibido"));
-            // connect.html guarda o código de pareamento: só o PC pode ver
-            if (rel.Equals("connect.html", StringComparison.OrdinalIgnoreCase) && !FromThisPc(r))
+            string file = Path.GetFullPath(Path.Combine(WwwDir, rel));
+            // connect.html guarda o código de pareamento: só o PC pode ver (nome já normalizado, "./" incluído)
+            if (Path.GetFileName(file).Equals("connect.html", StringComparison.OrdinalIgnoreCase) && !FromThisPc(r))
                 return Response.Json(403, Err("Só no próprio PC"));
 
-            string file = Path.GetFullPath(Path.Combine(WwwDir, rel));
             if (!file.StartsWith(Path.GetFullPath(WwwDir), StringComparison.OrdinalIgnoreCase) || !File.Exists(file))
                 return Response.Json(404, Err("Não encontrado"));
 

@@ -40,13 +40,13 @@ namespace Garra.Tests
         public const string Phone = "http://192.0.2.50:5000";
 
         /// <summary>Pedido HTTP cru; origin null = "este PC".</summary>
-        public static (int status, string body) Http(string method, string path, string body = null, string origin = Phone, int port = 0)
+        public static (int status, string body) Http(string method, string path, string body = null, string origin = Phone, int port = 0, string host = null)
         {
             if (port == 0) port = Port;
             using (var c = new TcpClient("127.0.0.1", port))
             {
                 var b = Encoding.UTF8.GetBytes(body ?? "");
-                var head = method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\n" +
+                var head = method + " " + path + " HTTP/1.1\r\nHost: " + (host ?? "127.0.0.1:" + port) + "\r\n" +
                            (origin == null ? "" : "Origin: " + origin + "\r\n") + "Content-Length: " + b.Length + "\r\n\r\n";
                 var s = c.GetStream();
                 var h = Encoding.ASCII.GetBytes(head);

@@ -70,6 +70,10 @@ namespace Garra.Tests
             Assert.Equal(403, Http("GET", "/api/info").status);
             // a page served by the hub itself (Origin equal to Host) also counts as this PC
             Assert.Equal(200, Http("GET", "/api/info", origin: "http://127.0.0.1:" + Port).status);
+            // a name (not an IP or localhost) can point anywhere: a page under it is not this PC
+            Assert.Equal(403, Http("GET", "/api/info", origin: null, host: "meupc.example:" + Port).status);
+            Assert.Equal(403, Http("GET", "/api/info", origin: "http://meupc.example:" + Port, host: "meupc.example:" + Port).status);
+            Assert.Equal(200, Http("GET", "/api/info", origin: "http://localhost:" + Port, host: "localhost:" + Port).status);
         }
 
         [Fact]
@@ -79,6 +83,7 @@ namespace Garra.Tests
             Assert.Equal(200, home.status);
             Assert.Contains("/api/pair", home.body);
             Assert.Equal(403, Http("GET", "/connect.html").status);
+            Assert.Equal(403, Http("GET", "/./connect.html").status);
             Assert.Contains("/api/info", Http("GET", "/connect.html", origin: null).body);
             Assert.Equal(403, Http("GET", "/../Garra.exe", origin: null).status);
             Assert.Equal(404, Http("GET", "/nada.html", origin: null).status);
