@@ -1,12 +1,7 @@
 using System;
 using System.Windows.Forms;
-using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.IO;
-using System.IO.Ports;
-using System.Web;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography;
 
 namespace Garra
 {
