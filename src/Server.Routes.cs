@@ -113,7 +113,7 @@ namespace Garra
             if (p == "/api/hello")
             {
                 var o = Ok();
-                o["app"] = "garra-hub"; o["v"] = "0.9.3";
+                o["app"] = "garra-hub"; o["v"] = Program.Version;
                 o["name"] = Environment.MachineName;
                 o["approve"] = true; // este PC aceita pareamento por aprovação (sem código)
                 return Response.Json(200, o);
