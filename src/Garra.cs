@@ -218,8 +218,8 @@ namespace Garra
             {
                 try
                 {
-                    string[] name = { "header.jpg", "library_header.jpg", "library_hero.jpg", "library_600x900.jpg" };
-                    foreach (string nome in name)
+                    string[] nomesSubpasta = { "header.jpg", "library_header.jpg", "library_hero.jpg", "library_600x900.jpg" };
+                    foreach (string nome in nomesSubpasta)
                     {
                         // The search goes into nested folders. If several files share a name,
                         // which one Directory.GetFiles returns first is not defined.
